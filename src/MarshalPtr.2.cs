@@ -15,7 +15,7 @@ namespace CyreZo
 
 		private static IntPtr offsetPointer(IntPtr ptrSource, int intOffset)
 		{
-			return new IntPtr(ptrSource.ToInt32() + intOffset);
+			return new IntPtr(ptrSource.ToInt64() + intOffset);
 		}
 
 		private static string trimAtNull(string text)

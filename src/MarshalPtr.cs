@@ -69,12 +69,12 @@ namespace CyreZo
 			this.Index = MarshalPtr.getUInt(ptrSource, 412);
 			this.Type = MarshalPtr.getUInt(ptrSource, 416);
 			this.DhcpEnabled = MarshalPtr.getUInt(ptrSource, 420);
-			this.IpAddressList = new IP_ADDR_STRING(new IntPtr((Int32)ptrSource + 428));
-			this.GatewayList = new IP_ADDR_STRING(new IntPtr((Int32)ptrSource + 468));
-			this.DhcpServer = new IP_ADDR_STRING(new IntPtr((Int32)ptrSource + 508));
+			this.IpAddressList = new IP_ADDR_STRING(new IntPtr(ptrSource.ToInt64() + 428));
+			this.GatewayList = new IP_ADDR_STRING(new IntPtr(ptrSource.ToInt64() + 468));
+			this.DhcpServer = new IP_ADDR_STRING(new IntPtr(ptrSource.ToInt64() + 508));
 			this.HaveWins = MarshalPtr.getUInt(ptrSource, 548);
-			this.PrimaryWinsServer = new IP_ADDR_STRING(new IntPtr((Int32)ptrSource + 552));
-			this.SecondaryWinsServer = new IP_ADDR_STRING(new IntPtr((Int32)ptrSource + 592));
+			this.PrimaryWinsServer = new IP_ADDR_STRING(new IntPtr(ptrSource.ToInt64() + 552));
+			this.SecondaryWinsServer = new IP_ADDR_STRING(new IntPtr(ptrSource.ToInt64() + 592));
 			this.LeaseObtained = MarshalPtr.getInt(ptrSource, 632);
 			this.LeaseExpires = MarshalPtr.getInt(ptrSource, 636);
 		}

@@ -10,7 +10,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
-using BugsHandlerApi;
+using PelreRexBugHandler;
 
 namespace CyreZo
 {
@@ -626,8 +626,9 @@ namespace CyreZo
 					
 					if ((int)stateOfRead.hEvent	>	0)
 					{
-						// Reads into the shared portBuffer, which the monitor thread allocates and
-						// resizes.
+						// Reads into the shared portBuffer, sized here for this read; the monitor
+						// thread resizes it for its own reads.
+						this.portBuffer = new byte[bytesToRead];
 						if (Win32Lib.ReadFile(portHandle, this.portBuffer, bytesToRead, ref bytesRead, ref this.stateOfRead) == 0)
 						{
 							// ERROR_IO_PENDING means the read was queued, not that it failed.

@@ -274,6 +274,7 @@ namespace CyreZo
                 objDailParamInfo.szUserName = userDetails.UserName;
                 objDailParamInfo.szPassword = userDetails.Password;
 
+                Win32RAS.RasSetEntryProperties(phfile, deviceName, ref objRasEntry, objRasEntry.dwSize, null, 0);
                 iRas = Win32RAS.RasDial(null, phfile, objDailParamInfo, 1, null, ref ptrConnection);
                 if (iRas != 0)
                 {

@@ -157,6 +157,42 @@ namespace CyreZo
     };
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct DCB
+    {
+        public uint DCBlength;
+        public uint BaudRate;
+        public uint BitField;
+        public ushort wReserved;
+        public ushort XonLim;
+        public ushort XoffLim;
+        public byte ByteSize;
+        public byte Parity;
+        public byte StopBits;
+        public byte XonChar;
+        public byte XoffChar;
+        public byte ErrorChar;
+        public byte EofChar;
+        public byte EvtChar;
+        public ushort wReserved1;
+    };
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SYSTEM_INFO
+    {
+        public ushort wProcessorArchitecture;
+        public ushort wReserved;
+        public uint dwPageSize;
+        public IntPtr lpMinimumApplicationAddress;
+        public IntPtr lpMaximumApplicationAddress;
+        public UIntPtr dwActiveProcessorMask;
+        public uint dwNumberOfProcessors;
+        public uint dwProcessorType;
+        public uint dwAllocationGranularity;
+        public ushort wProcessorLevel;
+        public ushort wProcessorRevision;
+    };
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct COMMTIMEOUTS
     {
         public uint ReadIntervalTimeout;
