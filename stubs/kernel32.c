@@ -32,6 +32,7 @@ typedef intptr_t HANDLE;
 #define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_DIR_NOT_ROOT 144
 #define ERROR_IO_PENDING 997
+#define ERROR_NOACCESS 998
 #define ERROR_TOO_MANY_OPEN_FILES 4
 
 #define WAIT_OBJECT_0 0
@@ -418,6 +419,8 @@ BOOL WriteFile(HANDLE handle, const unsigned char *buffer, int count, int *writt
  */
 BOOL ReadFile(HANDLE handle, unsigned char *buffer, DWORD count, int *read, OVERLAPPED *overlapped)
 {
+	if (buffer == NULL && count > 0)
+		return fail(ERROR_NOACCESS);
 	pthread_mutex_lock(&lock);
 	struct object *port = find(handle, PORT);
 	int waited = 0;

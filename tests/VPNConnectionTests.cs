@@ -1,0 +1,43 @@
+using System.Collections.Concurrent;
+using Xunit;
+
+namespace CyreZo.Tests
+{
+	public class VPNConnectionTests
+	{
+		static readonly VPNEntry Entry = new VPNEntry { MSCHAPV2 = true, RequiredEncryption = true };
+
+		static UserSecurityInfo User(string userName)
+		{
+			return new UserSecurityInfo { UserName = userName, Password = "secret", Domain = "" };
+		}
+
+		[Fact]
+		public void ADialReportsConnectedAndTrafficUntilItIsHungUp()
+		{
+			BlockingCollection<string> events = new BlockingCollection<string>();
+			VPNConnection connection = new VPNConnection("Office", Entry);
+			connection.ConnectionStateChanged += (state, code) => events.Add(state + " " + code);
+			connection.TrafficOccurred += (type, sent, recd) => events.Add("traffic " + type);
+			connection.ConnectSync("Office", new DialupInfo { Phone = "vpn.example.test" }, User("alice"));
+			string first, second;
+			Assert.True(events.TryTake(out first, 5000));
+			Assert.Equal("Connected 40002", first);
+			Assert.True(events.TryTake(out second, 5000));
+			Assert.Equal("traffic VPN", second);
+			connection.Disconnect(false);
+			connection.Dispose();
+		}
+
+		[Fact]
+		public void AnEmptyUserNameIsRefusedWithTheServersText()
+		{
+			VPNConnection connection = new VPNConnection("Office", Entry);
+			ZMException refused = Assert.Throws<ZMException>(() =>
+				connection.ConnectSync("Office", new DialupInfo { Phone = "vpn.example.test" }, User("")));
+			Assert.Equal(RASUtil.GetRASErrorMessage(691), refused.Message);
+			Assert.NotEqual("", refused.Message);
+			connection.Dispose();
+		}
+	}
+}
