@@ -37,31 +37,31 @@ typedef struct {
 	unsigned char bDescr[256];
 } MIB_IFROW;
 
+/* The first line of /sys/class/net/NAME/FILE, or "" when it can't be read. */
+static void sysText(const char *name, const char *file, char text[64])
+{
+	char path[256];
+	snprintf(path, sizeof path, "/sys/class/net/%s/%s", name, file);
+	FILE *f = fopen(path, "r");
+	if (f == NULL || fgets(text, 64, f) == NULL)
+		text[0] = '\0';
+	if (f)
+		fclose(f);
+}
+
 /* A number from /sys/class/net/NAME/FILE, or 0 when it can't be read. */
 static unsigned long long sysNumber(const char *name, const char *file, int base)
 {
-	char path[256], text[64] = "";
-	snprintf(path, sizeof path, "/sys/class/net/%s/%s", name, file);
-	FILE *f = fopen(path, "r");
-	if (f) {
-		if (fgets(text, sizeof text, f) == NULL)
-			text[0] = '\0';
-		fclose(f);
-	}
+	char text[64];
+	sysText(name, file, text);
 	return text[0] == '-' ? 0 : strtoull(text, NULL, base);
 }
 
 /* The interface's hardware address, at most 8 bytes; returns its length. */
 static DWORD hardwareAddress(const char *name, unsigned char address[8])
 {
-	char path[256], text[64] = "";
-	snprintf(path, sizeof path, "/sys/class/net/%s/address", name);
-	FILE *f = fopen(path, "r");
-	if (f) {
-		if (fgets(text, sizeof text, f) == NULL)
-			text[0] = '\0';
-		fclose(f);
-	}
+	char text[64];
+	sysText(name, "address", text);
 	DWORD length = 0;
 	char *next = text;
 	while (length < 8 && *next && *next != '\n') {
