@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.ServiceProcess;
 using System.Threading;
 using CyreZo;
@@ -63,7 +64,8 @@ namespace CyreZo.Example
 			}
 			catch (ApplicationException e)
 			{
-				Console.WriteLine(e.Message + " " + e.InnerException.Message);
+				Win32Exception error = e.InnerException as Win32Exception;
+				Console.WriteLine(e.Message + " " + e.InnerException.Message + (error != null ? " (error " + error.NativeErrorCode + ")" : ""));
 				return 1;
 			}
 			port.CommEventOccurred += mask => Console.WriteLine("event " + mask +

@@ -6,29 +6,29 @@ using PelreRexBugHandler;
 
 namespace CyreZo
 {
-	/// <summary>
-	/// Authentication mode of a wireless profile.
-	/// </summary>
-	public enum WLANAuthMode
-	{
-		OPEN,
-		SHARED,
-		WPA_PSK,
-		WPA,
-		WPA2_PSK,
-		WPA2
-	}
+    /// <summary>
+    /// Authentication mode of a wireless profile.
+    /// </summary>
+    public enum WLANAuthMode
+    {
+        OPEN,
+        SHARED,
+        WPA_PSK,
+        WPA,
+        WPA2_PSK,
+        WPA2
+    }
 
-	/// <summary>
-	/// Data encryption of a wireless profile.
-	/// </summary>
-	public enum WLANDataEncr
-	{
-		NONE,
-		WEP,
-		TKIP,
-		AES
-	}
+    /// <summary>
+    /// Data encryption of a wireless profile.
+    /// </summary>
+    public enum WLANDataEncr
+    {
+        NONE,
+        WEP,
+        TKIP,
+        AES
+    }
 
     /// <summary>
     /// Zero Configuration Settings implemenation from native wrapped through Utilities DLL.
