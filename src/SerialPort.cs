@@ -993,9 +993,9 @@ namespace CyreZo
 											{
                                                 lock(this.portBuffer)
 												{
-													// Copies the collected bytes into portBuffer from
-													// index 0 before subscribers are told.
-													tempBuffer.CopyTo(this.portBuffer);
+													// portBuffer takes all the collected bytes before
+													// subscribers are told.
+													this.portBuffer = (byte[])tempBuffer.ToArray(typeof(byte));
 												}
 												// Subscribers receive only the mask and read the
 												// data through BufferStream or BufferString.

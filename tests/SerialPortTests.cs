@@ -45,6 +45,23 @@ namespace CyreZo.Tests
 		}
 
 		[Fact]
+		public void AByteHeldBackByReadBufferLimitComesWithTheNextArrival()
+		{
+			using (SerialPort port = Open("COM19"))
+			{
+				BlockingCollection<EventMasks> events = Monitor(port);
+				port.Write("x");
+				Thread.Sleep(800);
+				port.Write("hello");
+				Assert.NotEqual(EventMasks.None, WaitFor(events, EventMasks.RxChar));
+				Assert.Equal("xhello", port.BufferString);
+				port.Write("again");
+				Assert.NotEqual(EventMasks.None, WaitFor(events, EventMasks.RxChar));
+				Assert.Equal("again", port.BufferString);
+			}
+		}
+
+		[Fact]
 		public void ReadReturnsWaitingBytesAndZeroOnceTheTimeoutHasPassed()
 		{
 			using (SerialPort port = Open(@"\\.\COM12"))

@@ -20,11 +20,12 @@ namespace CyreZo.Tests
 			connection.ConnectionStateChanged += (state, code) => events.Add(state + " " + code);
 			connection.TrafficOccurred += (type, sent, recd) => events.Add("traffic " + type);
 			connection.ConnectSync("Office", new DialupInfo { Phone = "vpn.example.test" }, User("alice"));
+			// Both are raised with BeginInvoke, so either can come first.
 			string first, second;
 			Assert.True(events.TryTake(out first, 5000));
-			Assert.Equal("Connected 40002", first);
 			Assert.True(events.TryTake(out second, 5000));
-			Assert.Equal("traffic VPN", second);
+			Assert.Contains("Connected 40002", new[] { first, second });
+			Assert.Contains("traffic VPN", new[] { first, second });
 			connection.Disconnect(false);
 			connection.Dispose();
 		}
