@@ -55,6 +55,7 @@ namespace CyreZo
 					ipLocation= "System\\\\CurrentControlSet\\\\Services\\\\Tcpip\\\\Parameters\\\\Interfaces\\\\"+adapterId;
 					rMachine = rMachine.OpenSubKey(ipLocation,true);
 					break;
+				default:
 				case "Windows Server 2003":
 					ipLocation= "System\\\\CurrentControlSet\\\\Services\\\\Tcpip\\\\Parameters\\\\Interfaces\\\\"+adapterId;
 					rMachine = rMachine.OpenSubKey(ipLocation,true);
@@ -144,6 +145,7 @@ namespace CyreZo
 								{
 									mtuValue="";
 								}
+								regEntryKey.Close();
 							}
 						}
 					}
@@ -172,7 +174,7 @@ namespace CyreZo
 			{
 				result=false;
 			}
-			if (mtuValue==0)
+			if (mtuValue==0 || objMOC==null)
 				result=false;
 			else
 			{
@@ -195,6 +197,7 @@ namespace CyreZo
 									{
 										result=false;
 									}
+									regEntryKey.Close();
 								}
 							}
 						}

@@ -4,19 +4,28 @@ using Xunit;
 
 namespace CyreZo.Tests
 {
-	// Under Mono every adapter's MTU is the value "MTU" of HKEY_LOCAL_MACHINE's root key
-	// (getRegistryPath names no key for an OS that it doesn't know); it is put back afterwards.
+	// An adapter's MTU is the value "MTU" of its key under Tcpip's interfaces (the key of "lo" is
+	// made here if it is missing); the value is put back afterwards. Mono's registry drops a key's
+	// values from every open handle when one handle of it is closed, so each use opens it anew.
 	public class MTUSettingsTests : IDisposable
 	{
-		readonly object savedMtu = Registry.LocalMachine.GetValue("MTU");
+		const string LoopbackKey = "System\\\\CurrentControlSet\\\\Services\\\\Tcpip\\\\Parameters\\\\Interfaces\\\\lo";
+		readonly object savedMtu;
+
+		public MTUSettingsTests()
+		{
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(LoopbackKey))
+				savedMtu = key.GetValue("MTU");
+		}
 
 		public void Dispose()
 		{
 			MTUSettings.IgnoreMTUSetting = false;
-			if (savedMtu == null)
-				Registry.LocalMachine.DeleteValue("MTU", false);
-			else
-				Registry.LocalMachine.SetValue("MTU", savedMtu);
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(LoopbackKey, true))
+				if (savedMtu == null)
+					key.DeleteValue("MTU", false);
+				else
+					key.SetValue("MTU", savedMtu);
 		}
 
 		[Fact]
@@ -24,6 +33,7 @@ namespace CyreZo.Tests
 		{
 			MTUSettings settings = new MTUSettings();
 			Assert.True(settings.SetMtu("lo", 1400));
+			Assert.Equal(1400, Registry.LocalMachine.OpenSubKey(LoopbackKey).GetValue("MTU"));
 			Assert.Equal("1400", settings.GetMTU("lo"));
 		}
 
