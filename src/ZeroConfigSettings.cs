@@ -155,11 +155,11 @@ namespace CyreZo
 				bSuccess = applyZCProfile(ref profileInfo, ref status, checkBox, securityType);
 
 				if(!bSuccess)
-					StopService("WZCSVC");
+					StartService("WZCSVC");
 			}
 			catch(Exception ex)
 			{
-				StopService("WZCSVC");
+				StartService("WZCSVC");
 				BugsHandler.Instance.Log(ex, "CyreZo");
 				bSuccess = false;
 			}

@@ -6,29 +6,45 @@ namespace CyreZo.Tests
 {
 	public class ZeroConfigSettingsTests
 	{
+		const string services = @"SYSTEM\CurrentControlSet\Services";
+
+		// Registers the service and returns the first key of its path that wasn't there yet, to be
+		// removed again afterwards with what is below it (null if the service was registered).
+		static string register(string service)
+		{
+			string created = null;
+			foreach (string key in new[] { "SYSTEM", @"SYSTEM\CurrentControlSet", services, services + @"\" + service })
+				if (created == null && Registry.LocalMachine.OpenSubKey(key) == null)
+					created = key;
+			Registry.LocalMachine.CreateSubKey(services + @"\" + service).Close();
+			return created;
+		}
+
 		[Fact]
 		public void AProfileAppliesOnlyWithAValidKeyAndSetWlanSettingFollowsIt()
 		{
-			Assert.False(ZeroConfigSettings.setWLANSetting());
-			Assert.False(ZeroConfigSettings.CreateZCProfile("eth0", "HomeNet", WLANAuthMode.SHARED, WLANDataEncr.WEP, "abcdefg", 1, false, 0, 0));
-			Assert.False(ZeroConfigSettings.setWLANSetting());
-			Assert.True(ZeroConfigSettings.CreateZCProfile("eth0", "HomeNet", WLANAuthMode.WPA2_PSK, WLANDataEncr.AES, "correct horse", 1, false, 0, 0));
-			Assert.True(ZeroConfigSettings.setWLANSetting());
+			string created = register("WZCSVC");
+			try
+			{
+				Assert.False(ZeroConfigSettings.setWLANSetting());
+				Assert.False(ZeroConfigSettings.CreateZCProfile("eth0", "HomeNet", WLANAuthMode.SHARED, WLANDataEncr.WEP, "abcdefg", 1, false, 0, 0));
+				// A profile that isn't applied starts the service again.
+				Assert.Equal(4, Registry.LocalMachine.OpenSubKey(services + @"\WZCSVC").GetValue("Status"));
+				Assert.False(ZeroConfigSettings.setWLANSetting());
+				Assert.True(ZeroConfigSettings.CreateZCProfile("eth0", "HomeNet", WLANAuthMode.WPA2_PSK, WLANDataEncr.AES, "correct horse", 1, false, 0, 0));
+				Assert.True(ZeroConfigSettings.setWLANSetting());
+			}
+			finally
+			{
+				if (created != null)
+					Registry.LocalMachine.DeleteSubKeyTree(created);
+			}
 		}
 
 		[Fact]
 		public void StopAndStartChangeARegisteredServicesState()
 		{
-			const string services = @"SYSTEM\CurrentControlSet\Services";
-			// The first key of the path that isn't there yet is removed again afterwards, with what is below it.
-			string created = services + @"\CyreZoTestService";
-			foreach (string key in new[] { "SYSTEM", @"SYSTEM\CurrentControlSet", services })
-				if (Registry.LocalMachine.OpenSubKey(key) == null)
-				{
-					created = key;
-					break;
-				}
-			Registry.LocalMachine.CreateSubKey(services + @"\CyreZoTestService").Close();
+			string created = register("CyreZoTestService");
 			try
 			{
 				Assert.True(ZeroConfigSettings.ServiceExists("CyreZoTestService"));
@@ -39,7 +55,8 @@ namespace CyreZo.Tests
 			}
 			finally
 			{
-				Registry.LocalMachine.DeleteSubKeyTree(created);
+				if (created != null)
+					Registry.LocalMachine.DeleteSubKeyTree(created);
 			}
 		}
 
