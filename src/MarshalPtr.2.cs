@@ -124,7 +124,7 @@ namespace CyreZo
 
 		public static string getASCIIString(IntPtr ptrSource, int intOffset, int intCharsToGet)
 		{
-			int byteCount = intCharsToGet * 2;
+			int byteCount = intCharsToGet;
 			byte[] buffer = new byte[byteCount];
 			string result = "";
 			if (ptrSource != IntPtr.Zero)
