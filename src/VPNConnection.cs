@@ -30,6 +30,7 @@ namespace CyreZo
             this.thrdConStatus = new Thread(new ThreadStart(runRASProcess));
             this.ptrConnection = IntPtr.Zero;
             this.curState = RASCONNSTATE.RASCS_Disconnected;
+            m_VPNObject = new VPNEntry();
         }
         public VPNConnection(string connectionName, VPNEntry objVPNEntry)
         {
@@ -127,7 +128,7 @@ namespace CyreZo
         private void stopThread()
         {
             setThreadRunning(false);
-            if (this.thrdConStatus.ThreadState == ThreadState.Running)
+            if (this.thrdConStatus.ThreadState == ThreadState.Running && Thread.CurrentThread != this.thrdConStatus)
                 this.thrdConStatus.Suspend();
         }
         public event DialupConStateChangedDelegate ConnectionStateChanged;
@@ -136,13 +137,15 @@ namespace CyreZo
         private void onConnectionStateChanged(DialupConnectionState newState, uint code)
         {
             if (ConnectionStateChanged != null)
-                ConnectionStateChanged.BeginInvoke(newState, code, null, null);
+                foreach (DialupConStateChangedDelegate handler in ConnectionStateChanged.GetInvocationList())
+                    handler.BeginInvoke(newState, code, null, null);
         }
 
         private void onTrafficOccurred(int sent, int recd)
         {
             if (TrafficOccurred != null)
-                TrafficOccurred.BeginInvoke(NetworkType.VPN, sent, recd, null, null);
+                foreach (TrafficOccurredDelegate handler in TrafficOccurred.GetInvocationList())
+                    handler.BeginInvoke(NetworkType.VPN, sent, recd, null, null);
         }
 
         private void getConStatus(ref int conError, ref RASCONNSTATE newStatus)
@@ -280,7 +283,7 @@ namespace CyreZo
                 {
                     errCode = (int)iRas;
                     Disconnect(true);
-                    iRas = Win32RAS.RasDeleteEntry(phfile, strConName);
+                    iRas = Win32RAS.RasDeleteEntry(phfile, deviceName);
                     throw new ZMException(errCode, RASUtil.GetRASErrorMessage((uint)errCode));
                 }
                 else
@@ -384,6 +387,8 @@ namespace CyreZo
                 this.stopThread();
                 if (this.thrdConStatus != null && this.thrdConStatus.ThreadState != ThreadState.Unstarted)
                 {
+                    if (this.thrdConStatus.ThreadState == ThreadState.Suspended)
+                        this.thrdConStatus.Resume();
                     this.thrdConStatus.Abort();
                     this.thrdConStatus.Join(2000);
                 }
