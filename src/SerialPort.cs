@@ -3,7 +3,7 @@
  * speed and buffer size, then open gets an exclusive handle, clears errors, purges both buffers,
  * applies 8N1 settings, sizes the driver queues and applies timeouts. Write and Read each hold the
  * portAccess lock and build a fresh event-backed OVERLAPPED per call. An optional background
- * thread waits for line events, reads queued bytes into the shared portBuffer and passes each
+ * thread waits for line events, reads queued bytes, hands them on in the shared portBuffer and passes each
  * event mask to subscribers asynchronously. Close, Dispose and the finalizer stop that thread
  * before releasing the handle.
  */
@@ -21,7 +21,7 @@ namespace CyreZo
 
 		/// <summary>
 		/// Used both as the driver input and output queue size in SetupComm and as the byte count
-		/// Read asks for.
+		/// Read asks for when it is given 0.
 		/// </summary>
 		uint bufferSize;
 		int baudRate;
@@ -43,7 +43,7 @@ namespace CyreZo
 		OVERLAPPED stateOfEvents, stateOfWrite, stateOfRead;
 		/// <summary>
 		/// Read and write lock this same object, so a read and a write on this instance never run
-		/// at the same time; the monitor thread does not take it.
+		/// at the same time; the monitor thread takes it to replace portBuffer.
 		/// </summary>
 		object portAccess;
 
@@ -600,9 +600,8 @@ namespace CyreZo
 		/// 				
 		public int Read(uint bytesToRead)																													
 		{
-			bytesToRead			=	bufferSize;																																																	
-			// Every failure and timeout path leaves this at 0, so a 0 return means no data, a
-			// timeout or an error.
+			// Every failure path, and a timeout that took nothing, leaves this at 0, so a 0 return
+			// means no data, a timeout or an error.
 			int	bytesRead		=	0;																								
 			// Monitor.Enter with ref lockTaken lets the finally block release the lock only if it
 			// was taken.
@@ -610,6 +609,8 @@ namespace CyreZo
 			
 			try
 			{
+				System.Threading.Monitor.Enter(this.portAccess, ref lockTaken);
+
 				if (bytesToRead == 0)			bytesToRead	=	this.bufferSize;
 
 				// A fresh OVERLAPPED per call, so no offset or event from a previous read is
@@ -618,8 +619,6 @@ namespace CyreZo
 
 				if((int)portHandle > 0)																																							
 				{
-					System.Threading.Monitor.Enter(this.portAccess, ref lockTaken);
-
 					// Manual-reset, initially non-signalled, unnamed event that the driver signals
 					// when the overlapped read finishes.
 					this.stateOfRead.hEvent	=	Win32Lib.CreateEvent(IntPtr.Zero, Convert.ToInt32(true), Convert.ToInt32(false), null);
@@ -645,6 +644,10 @@ namespace CyreZo
 										break;
 									case SerialPortConstants.WAIT_TIMEOUT:
 										bytesRead	= 0;																																											
+										// Cancelled and waited for, so the read ends before its event is
+										// closed; what it took by then is counted.
+										Win32Lib.CancelIo(portHandle);
+										Win32Lib.GetOverlappedResult(portHandle, ref this.stateOfRead, ref bytesRead, 1);
 										break;
 									default:
 										bytesRead	=	0;																																															
@@ -758,14 +761,14 @@ namespace CyreZo
 		{
 			if ((int)this.portHandle > 0)
 			{
-				// A fresh OVERLAPPED per call, so no state from a previous write is reused.
-				this.stateOfWrite	= new OVERLAPPED();			
-
 				int	result =	0;
 				int	bytesWritten = 0;	
 				try
 				{
 					System.Threading.Monitor.Enter(this.portAccess);			//	enter	critical	region.
+
+					// A fresh OVERLAPPED per call, so no state from a previous write is reused.
+					this.stateOfWrite	= new OVERLAPPED();			
 
 					this.stateOfWrite.hEvent				=	Win32Lib.CreateEvent(IntPtr.Zero, Convert.ToInt32(true), Convert.ToInt32(false), null);
 
@@ -887,6 +890,7 @@ namespace CyreZo
 				int eventsOccurred;
 				int bytesRead;
 				int tempBufferSize;																			
+				byte[] readBuffer;
 
 				COMSTAT commStat;
 				OVERLAPPED stateOfRead;
@@ -894,8 +898,7 @@ namespace CyreZo
 
 				System.Collections.ArrayList	tempBuffer =	new	System.Collections.ArrayList();																							
 
-				// One-byte placeholder so portBuffer is never null once the thread runs and can be
-				// locked.
+				// One-byte placeholder so portBuffer is never null once the thread runs.
 				this.portBuffer = new byte[1];
 
 				
@@ -936,20 +939,22 @@ namespace CyreZo
 								if(eventsOccurred	==	0)																											
 								{
 									stateOfRead = new	OVERLAPPED();		
+									stateOfRead.hEvent = Win32Lib.CreateEvent(IntPtr.Zero, Convert.ToInt32(true), Convert.ToInt32(false), null);
 									bytesRead=0;																							
-                                    lock (this.portBuffer)									
+                                    lock (this.portAccess)									
 								    {
 										// Sized to exactly the queued count so the read below
-										// takes everything waiting.
-										this.portBuffer	=	new	byte[commStat.cbInQue];																							
+										// takes everything waiting; portBuffer changes only when
+										// the collected bytes are handed on.
+										readBuffer	=	new	byte[commStat.cbInQue];																							
 								    }
-									// Only a read that reports success goes on to be buffered and
-									// reported.
-									if(Win32Lib.ReadFile(portHandle, this.portBuffer, commStat.cbInQue, ref bytesRead,	ref stateOfRead) > 0)					
+									// A read that succeeds at once or is pending goes on to be
+									// buffered and reported.
+									if((retValue = Win32Lib.ReadFile(portHandle, readBuffer, commStat.cbInQue, ref bytesRead,	ref stateOfRead)) > 0 || Marshal.GetLastWin32Error() == SerialPortConstants.ERROR_IO_PENDING)					
 									{																																																									
 										//		Everything	can	get	back here depending	on how	long you spend	processing the data
 
-										if (Marshal.GetLastWin32Error() == SerialPortConstants.ERROR_IO_PENDING)
+										if (retValue == 0)
 										{
 											retValue	=	Win32Lib.WaitForSingleObject(stateOfRead.hEvent,	this.timeoutPeriod);						
 
@@ -964,6 +969,9 @@ namespace CyreZo
 
 												case	SerialPortConstants.WAIT_TIMEOUT:																																				
 													bytesRead		=	0;
+													// Cancelled and waited for, as in Read.
+													Win32Lib.CancelIo(portHandle);
+													Win32Lib.GetOverlappedResult(this.portHandle, ref stateOfRead, ref bytesRead, 1);
 													break;
 														
 												default:
@@ -974,24 +982,23 @@ namespace CyreZo
 
 										if (bytesRead	>	0)
 										{
-											 // The count restarts at 0 for every read: with limit
-											 // 2, a 5-byte read appends 5 bytes, reaches 5 and
-											 // fires, while a 1-byte read stays in tempBuffer and
-											 // fires nothing.
-											 tempBufferSize = 0;
+											 // The count starts from the bytes held back: with limit
+											 // 2, a 1-byte read stays in tempBuffer and fires nothing,
+											 // and the next read adds to it, reaches 2 and fires.
+											 tempBufferSize = tempBuffer.Count;
 
 											if(tempBufferSize < tempBufferLimit)
 											{
-                                                lock(this.portBuffer)
+                                                lock(this.portAccess)
     											{
-													tempBuffer.AddRange(this.portBuffer);
+													tempBuffer.AddRange(readBuffer);
 												}
 												tempBufferSize	+=	bytesRead;
 											}
 
 											if(tempBufferSize >=	this.tempBufferLimit)
 											{
-                                                lock(this.portBuffer)
+                                                lock(this.portAccess)
 												{
 													// portBuffer takes all the collected bytes before
 													// subscribers are told.
@@ -1005,6 +1012,7 @@ namespace CyreZo
 											}
 										}																																																																				
 									}
+									Win32Lib.CloseHandle(stateOfRead.hEvent);
 								}
 							}
 							else			
@@ -1145,6 +1153,10 @@ namespace CyreZo
 			}													
 			catch	(System.Exception	e)
 			{
+				// A port that failed to open is released and reads as closed, so Open can try again.
+				if ((int)this.portHandle > 0)
+					Win32Lib.CloseHandle(this.portHandle);
+				this.portHandle = IntPtr.Zero;
 				// Every failure, including Win32Exception, surfaces as ApplicationException with
 				// the original as InnerException.
 				throw

@@ -108,6 +108,8 @@ namespace CyreZo
 		[DllImport("kernel32.dll",SetLastError=true)]
 		public static extern int WaitForSingleObject(IntPtr handleObject,uint timeoutPeriod);
 		[DllImport("kernel32.dll",SetLastError=true)]
+		public static extern int CancelIo(IntPtr portHandle);
+		[DllImport("kernel32.dll",SetLastError=true)]
 		public static extern int GetOverlappedResult(IntPtr portHandle, ref OVERLAPPED asyncState, ref int noOfBytesTransferred, int waitForCompletion);
 		[DllImport("kernel32.dll",SetLastError=true)]
 		public static extern int SetCommMask(IntPtr portHandle,int eventMask);

@@ -448,6 +448,12 @@ BOOL ReadFile(HANDLE handle, unsigned char *buffer, DWORD count, int *read, OVER
 	return waited ? fail(ERROR_IO_PENDING) : succeed();
 }
 
+/* Overlapped calls complete within the call, so none is left to cancel. */
+BOOL CancelIo(HANDLE handle)
+{
+	WITH_PORT(handle, (void)port);
+}
+
 BOOL GetOverlappedResult(HANDLE handle, OVERLAPPED *overlapped, int *transferred, int wait)
 {
 	WITH_PORT(handle, *transferred = (int)overlapped->InternalHigh);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Concurrent;
+using System.Reflection;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -52,9 +54,9 @@ namespace CyreZo.Tests
 				BlockingCollection<EventMasks> events = Monitor(port);
 				port.Write("x");
 				Thread.Sleep(800);
-				port.Write("hello");
+				port.Write("y");
 				Assert.NotEqual(EventMasks.None, WaitFor(events, EventMasks.RxChar));
-				Assert.Equal("xhello", port.BufferString);
+				Assert.Equal("xy", port.BufferString);
 				port.Write("again");
 				Assert.NotEqual(EventMasks.None, WaitFor(events, EventMasks.RxChar));
 				Assert.Equal("again", port.BufferString);
@@ -68,11 +70,37 @@ namespace CyreZo.Tests
 			{
 				port.Timeout = 200;
 				port.Write("hello");
-				Assert.Equal(5, port.Read(0));
-				Assert.Equal("hello", port.BufferString.Substring(0, 5));
+				Assert.Equal(2, port.Read(2));
+				Assert.Equal("he", port.BufferString);
+				Assert.Equal(3, port.Read(0));
+				Assert.Equal("llo", port.BufferString.Substring(0, 3));
 				DateTime started = DateTime.UtcNow;
 				Assert.Equal(0, port.Read(0));
 				Assert.True(DateTime.UtcNow - started >= TimeSpan.FromMilliseconds(150));
+			}
+		}
+
+		[Fact]
+		public void TwoReadsAtOnceLoseNoByte()
+		{
+			using (SerialPort port = Open("COM20"))
+			{
+				port.Timeout = 2000;
+				int[] counts = new int[2];
+				Thread first = new Thread(() => counts[0] = port.Read(0));
+				Thread second = new Thread(() => counts[1] = port.Read(0));
+				first.Start();
+				Thread.Sleep(300);
+				second.Start();
+				Thread.Sleep(300);
+				// The bytes arrive as from the line, outside the lock that Write shares with Read.
+				IntPtr handle = (IntPtr)typeof(SerialPort).GetField("portHandle", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(port);
+				OVERLAPPED written = new OVERLAPPED();
+				int count = 0;
+				Win32Lib.WriteFile(handle, Encoding.ASCII.GetBytes("hello"), 5, ref count, ref written);
+				first.Join();
+				second.Join();
+				Assert.Equal(5, counts[0] + counts[1]);
 			}
 		}
 
@@ -129,9 +157,16 @@ namespace CyreZo.Tests
 		public void OpenOfAMissingOrAnOpenPortThrows()
 		{
 			Assert.Throws<ApplicationException>(() => Open("LPT1"));
+			SerialPort port = new SerialPort();
 			using (Open("COM17"))
-				Assert.Throws<ApplicationException>(() => Open("COM17"));
+				Assert.Throws<ApplicationException>(() => port.Open("COM17", 9600, 512));
+			// A port that fails to open is let go and can be opened again; SetupComm refuses an empty queue.
+			Assert.Throws<ApplicationException>(() => port.Open("COM17", 9600, 0));
 			Open("COM17").Dispose();
+			port.Open("COM17", 9600, 512);
+			port.Write("ok");
+			Assert.Equal(2, port.Read(0));
+			port.Dispose();
 		}
 	}
 }
