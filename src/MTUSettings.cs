@@ -13,17 +13,17 @@ namespace CyreZo
 		ManagementObjectCollection objMOC;
 		RegistryKey regEntryKey;
 		ManagementClass objMC;
-        private static bool isHibernating;
+        private static bool ignoreMTUSetting;
 
         public static bool IgnoreMTUSetting
         {
             get
             {
-                return isHibernating;
+                return ignoreMTUSetting;
             }
             set
             {
-                isHibernating = value;
+                ignoreMTUSetting = value;
             }
         }
         
@@ -34,7 +34,7 @@ namespace CyreZo
 				regEntryKey = null;
 				objMC= new ManagementClass("Win32_NetworkAdapterConfiguration");
 				objMOC=objMC.GetInstances();
-                isHibernating = false;
+                ignoreMTUSetting = false;
 			}catch(Exception exp)
 			{
 			}
