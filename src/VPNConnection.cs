@@ -48,7 +48,7 @@ namespace CyreZo
             {
                 int err = -1;
                 RASCONNSTATE curState = RASCONNSTATE.RASCS_Disconnected;
-                int bps = 0, sent = 0, recd = 0, tmpVal = 0;
+                int bps = 0, sent = 0, recd = 0, duration = 0;
                 while (true)
                 {
                     while (this.canContinue)
@@ -78,8 +78,8 @@ namespace CyreZo
 
                                 if (curState == RASCONNSTATE.RASCS_Connected)
                                 {
-                                    getConStatistics(ref bps, ref sent, ref recd, ref tmpVal);
-                                    if (tmpVal > 0)
+                                    getConStatistics(ref bps, ref sent, ref recd, ref duration);
+                                    if (duration > 0)
                                         this.onTrafficOccurred(sent, recd);
                                 }
                             }
@@ -200,7 +200,7 @@ namespace CyreZo
         public void ConnectSync(string deviceName, DialupInfo dialupDetails, UserSecurityInfo userDetails)
         {
             RASENTRY objRasEntry ;
-            RASDIALPARAMS objDailParamInfo;
+            RASDIALPARAMS objDialParamInfo;
             uint iRas;
             string phfile = string.Empty;
             int errCode = 0;
@@ -236,29 +236,29 @@ namespace CyreZo
                 objRasEntry.szDeviceName = deviceName;
                 objRasEntry.szDeviceType = "vpn";
                 objRasEntry.dwFramingProtocol = (int)EntryFramingProtocols.RASFP_Ppp;
-                objRasEntry.dwfOptions = 16;
-                objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | 512);// RASEO_SwCompression = 512u,
-                objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | 256);
+                objRasEntry.dwfOptions = (uint)EntryOptions.RASEO_RemoteDefaultGateway;
+                objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_SwCompression;
+                objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_ModemLights;
 
                 objRasEntry.dwType = EntryTypes.RASET_Vpn;
 
                 objRasEntry.dwVpnStrategy = m_VPNObject.VPNStrategy;
-                objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_ShowDialingProgress);
-                objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_Custom);
+                objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_ShowDialingProgress;
+                objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_Custom;
                 if (m_VPNObject.UseLogonCredential)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_UseLogonCredentials);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_UseLogonCredentials;
                 if (m_VPNObject.CHAP)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireCHAP);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireCHAP;
                 if (m_VPNObject.MSCHAP)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireMsCHAP);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireMsCHAP;
                 if (m_VPNObject.MSCHAPV2)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireMsCHAP2);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireMsCHAP2;
                 if (m_VPNObject.OlderMSCHAP)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireW95MSCHAP);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireW95MSCHAP;
                 if (m_VPNObject.PAP)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequirePAP);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequirePAP;
                 if (m_VPNObject.SPAP)
-                    objRasEntry.dwfOptions = (uint)(objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireSPAP);
+                    objRasEntry.dwfOptions = objRasEntry.dwfOptions | (uint)EntryOptions.RASEO_RequireSPAP;
                 if (m_VPNObject.NoEncryption)
                     objRasEntry.dwEncryptionType = EncryptionTypes.ET_None;
                 else if (m_VPNObject.OptionalEncryption)
@@ -269,16 +269,16 @@ namespace CyreZo
                     objRasEntry.dwEncryptionType = EncryptionTypes.ET_RequireMax;
                 objRasEntry.dwfNetProtocols = (int)EntryProtocols.RASNP_Ip;
                 
-                objDailParamInfo = new RASDIALPARAMS();
+                objDialParamInfo = new RASDIALPARAMS();
 
-                objDailParamInfo.szEntryName = deviceName;
-                objDailParamInfo.szPhoneNumber = dialupDetails.Phone;
-                objDailParamInfo.szDomain = userDetails.Domain;
-                objDailParamInfo.szUserName = userDetails.UserName;
-                objDailParamInfo.szPassword = userDetails.Password;
+                objDialParamInfo.szEntryName = deviceName;
+                objDialParamInfo.szPhoneNumber = dialupDetails.Phone;
+                objDialParamInfo.szDomain = userDetails.Domain;
+                objDialParamInfo.szUserName = userDetails.UserName;
+                objDialParamInfo.szPassword = userDetails.Password;
 
                 Win32RAS.RasSetEntryProperties(phfile, deviceName, ref objRasEntry, objRasEntry.dwSize, null, 0);
-                iRas = Win32RAS.RasDial(null, phfile, objDailParamInfo, 1, null, ref ptrConnection);
+                iRas = Win32RAS.RasDial(null, phfile, objDialParamInfo, 1, null, ref ptrConnection);
                 if (iRas != 0)
                 {
                     errCode = (int)iRas;
