@@ -168,7 +168,7 @@ namespace CyreZo
 			get
 			{
 				// Both IntPtr.Zero and the failure value -1 count as closed.
-				return (((int)portHandle > 0)?	true	:	false);
+				return (int)portHandle > 0;
 			}
 		}
 
@@ -186,8 +186,8 @@ namespace CyreZo
 			{
 				// A 0 becomes 500 ms, any other value is kept; setTimeouts pushes it to the driver
 				// at once only if the port is open, otherwise open applies it later.
-				value = (value		==	0		?	(uint) 500 :	value);
-				timeoutPeriod = Convert.ToUInt32(value);
+				value = (value		==	0		?	500 :	value);
+				timeoutPeriod = value;
 				setTimeouts();
 			}
 		}
@@ -244,9 +244,9 @@ namespace CyreZo
 				if((int)portHandle > 0)
 				{
 					if(value)
-						Win32Lib.EscapeCommFunction(portHandle, 3);		//	SETRTS
+						Win32Lib.EscapeCommFunction(portHandle, (int)PortLineFlags.SetRTS);
 					else
-						Win32Lib.EscapeCommFunction(portHandle, 4);		//	CLRRTS
+						Win32Lib.EscapeCommFunction(portHandle, (int)PortLineFlags.ClearRTS);
 				}
 			}
 		}
@@ -263,9 +263,9 @@ namespace CyreZo
 				if((int)portHandle >	0)
 				{
 					if(value)
-						Win32Lib.EscapeCommFunction(portHandle, 5);		//	SETDTR
+						Win32Lib.EscapeCommFunction(portHandle, (int)PortLineFlags.SetDTR);
 					else
-						Win32Lib.EscapeCommFunction(portHandle, 6);		//	CLRDTR
+						Win32Lib.EscapeCommFunction(portHandle, (int)PortLineFlags.ClearDTR);
 				}
 			}
 		}
@@ -925,9 +925,8 @@ namespace CyreZo
 							{
 								break;
 							}																																																																		
-							// SerialData.Chars has the same value as the received-character event
-							// bit; events without it go to the else branch.
-							if((((int)eventMask &	 (int)System.IO.Ports.SerialData.Chars)) > 0)																	
+							// Events without the received-character bit go to the else branch.
+							if((((int)eventMask &	 (int)EventMasks.RxChar)) > 0)																	
 							{																								
 								eventsOccurred			=	0;
 								commStat			=	new	COMSTAT();
